@@ -6,6 +6,7 @@ using System.Text;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
+using Torvoza.Kingshop.Dal.Safe;
 using sp = Torvoza.Kingshop.NewDal.Safe;
 
 namespace Torvoza.Kingshop.NewDal.Safe
@@ -157,7 +158,7 @@ namespace Torvoza.Kingshop.NewDal.Safe
                 // by EXISTS instead of a long IN list.
                 string table = DatabaseService.DataTableToSqlTmpTable(db, conn, trans, dtRetailOrder);
 
-                Tool.CreateClusteredIndex(db, conn, SQL, table, "RetailOrderID");
+                KS2_SafeLog.CreateClusteredIndex(db, conn, trans, SQL, table, "RetailOrderID");
 
                 SQL.Clear();
 
@@ -280,7 +281,7 @@ namespace Torvoza.Kingshop.NewDal.Safe
                  // Same temp-table filter as GetSendWmsOrder. The DISTINCT collapses identical
                  // rows in KS2_PLuginTempCustomer.
                  string table = DatabaseService.DataTableToSqlTmpTable(db, conn, trans, dtRetailOrder);
-                Tool.CreateClusteredIndex(db, conn, SQL, table, "RetailOrderID");
+                KS2_SafeLog.CreateClusteredIndex(db, conn, trans, SQL, table, "RetailOrderID");
 
                 SQL.Clear();
 
@@ -351,10 +352,10 @@ namespace Torvoza.Kingshop.NewDal.Safe
                 // Duplicate IDs in dtOrderID therefore produce one result row per order, not one
                 // per input row.
                 DataTable dtIN = dtOrderID.DefaultView.ToTable(true, new string[] { "RetailOrderID" });
-                string table = Tool.DataTableToSqlTmpTable(db, conn, tran, dtIN);
+                string table = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, dtIN);
                 // The clustered index on RetailOrderID serves the EXISTS lookup against
                 // KS2_RetailOrder below.
-                Tool.CreateClusteredIndex(db, conn, tran, sbSql, table, "RetailOrderID");
+                KS2_SafeLog.CreateClusteredIndex(db, conn, tran, sbSql, table, "RetailOrderID");
                 #endregion
 
                 sbSql.Clear();
@@ -530,7 +531,7 @@ namespace Torvoza.Kingshop.NewDal.Safe
                     {
                         // The temp table is filled before the transaction starts, so loading it is
                         // not part of what Commit covers.
-                        string tableName = Tool.DataTableToSqlTmpTable(db, conn, dtInfo);
+                        string tableName = DatabaseService.DataTableToSqlTmpTable(db, conn, dtInfo);
                         tran = conn.BeginTransaction();
 
                         sbSql.Clear();
@@ -614,8 +615,8 @@ namespace Torvoza.Kingshop.NewDal.Safe
                 StringBuilder sbSql = new StringBuilder();
                 // Same de-duplication and temp-table filter as GetOrderEncryptInfo.
                 DataTable dtIN = dtOrderID.DefaultView.ToTable(true, new string[] { "RetailOrderID" });
-                string table = Tool.DataTableToSqlTmpTable(db, conn, tran, dtIN);
-                Tool.CreateClusteredIndex(db, conn, tran, sbSql, table, "RetailOrderID");
+                string table = DatabaseService.DataTableToSqlTmpTable(db, conn, tran, dtIN);
+                KS2_SafeLog.CreateClusteredIndex(db, conn, tran, sbSql, table, "RetailOrderID");
                 #endregion
 
                 sbSql.Clear();
