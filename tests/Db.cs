@@ -59,6 +59,14 @@ namespace Torvoza.Kingshop.Tests
             return table;
         }
 
+        /// <summary>The values of a column, in row order, joined by spaces.</summary>
+        public static string Values(DataTable rows, string column)
+        {
+            string values = "";
+            foreach (DataRow row in rows.Rows) values += row[column] + " ";
+            return values.Trim();
+        }
+
         /// <summary>Waits, at most ten seconds, for sql to return a row.</summary>
         public static DataTable WaitFor(string sql, params object[] values)
         {

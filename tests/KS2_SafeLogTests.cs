@@ -105,19 +105,12 @@ namespace Torvoza.Kingshop.Tests
                 id, platform, sessionKey, overdue, "seller" + id, third);
         }
 
-        private static string Shops(DataTable rows)
-        {
-            string shops = "";
-            foreach (DataRow row in rows.Rows) shops += row["KSCustomer_ID"] + " ";
-            return shops.Trim();
-        }
-
         [Fact]
         public void GetKsCustomerSessionKeyOfListedShopsKeepsPlatform2Only()
         {
             AddShops("J5", 50);
             DataTable rows = safeLog.GetKsCustomerSessionKey(Db.List("KSCustomer_ID", "J5A", "J5P2", "J5P3"));
-            Assert.Equal("J5P2", Shops(rows));
+            Assert.Equal("J5P2", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal("keyP2", rows.Rows[0]["SessionKey"]);
         }
 
@@ -126,11 +119,11 @@ namespace Torvoza.Kingshop.Tests
         {
             AddShops("J6", 60);
             DataTable rows = safeLog.GetKsCustomerSessionKeyByKS2Customer(60, Db.List("KSCustomer_ID", "J6B", "J6C", "J6P2"));
-            Assert.Equal("J6B J6C", Shops(rows));
+            Assert.Equal("J6B J6C", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal("keyB", rows.Rows[0]["SessionKey"]);
             Assert.Equal("sellerJ6B", rows.Rows[0]["SellerNo"]);
 
-            Assert.Equal("J6A J6B J6C J6D", Shops(safeLog.GetKsCustomerSessionKeyByKS2Customer(60, null)));
+            Assert.Equal("J6A J6B J6C J6D", Db.Values(safeLog.GetKsCustomerSessionKeyByKS2Customer(60, null), "KSCustomer_ID"));
         }
 
         [Fact]
@@ -140,7 +133,7 @@ namespace Torvoza.Kingshop.Tests
             DataTable rows = safeLog.GetKsCustomerSessionKey(70, Db.List("KSCustomer_ID", "J7A", "J7B", "J7C", "J7D"));
 
             // C's key '1' is left out; latest expiry first, no expiry last.
-            Assert.Equal("J7B J7A J7D", Shops(rows));
+            Assert.Equal("J7B J7A J7D", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal("thirdB", rows.Rows[0]["SessionKey"]);
             Assert.Equal("appKey", rows.Rows[0]["AppKey"]);
             Assert.Equal("thirdSecret", rows.Rows[0]["AppSecret"]);
@@ -156,7 +149,7 @@ namespace Torvoza.Kingshop.Tests
             AddShops("J8", 80);
             DataTable rows = safeLog.GetKsCustomerSessionKeyByThird(80, Db.List("KSCustomer_ID", "J8A", "J8B", "J8C", "J8D"));
 
-            Assert.Equal("J8B", Shops(rows));
+            Assert.Equal("J8B", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal(DBNull.Value, rows.Rows[0]["AppKey"]);
             Assert.Equal("thirdB", rows.Rows[0]["SessionKey"]);
             Assert.Equal(new DateTime(2028, 1, 1), rows.Rows[0]["SessionKeyExpireTime"]);
