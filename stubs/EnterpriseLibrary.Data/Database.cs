@@ -83,7 +83,10 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             return Run(command, () =>
             {
                 DataSet result = new DataSet();
-                new MySqlDataAdapter((MySqlCommand)command).Fill(result);
+                using (MySqlDataAdapter adapter = new MySqlDataAdapter((MySqlCommand)command))
+                {
+                    adapter.Fill(result);
+                }
                 return result;
             });
         }
