@@ -75,8 +75,6 @@ namespace Torvoza.Common.Dal
                 case TypeCode.Boolean: dbType = DbType.Boolean; return "BIT";
                 case TypeCode.Int16: dbType = DbType.Int16; return "SMALLINT";
                 case TypeCode.Int32: dbType = DbType.Int32; return "INT";
-                case TypeCode.Int64: dbType = DbType.Int64; return "BIGINT";
-                case TypeCode.Decimal: dbType = DbType.Decimal; return "DECIMAL(18,4)";
                 case TypeCode.DateTime: dbType = DbType.DateTime; return "DATETIME";
                 default: dbType = DbType.String; return "NVARCHAR(450)";
             }
