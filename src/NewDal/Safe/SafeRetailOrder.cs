@@ -7,7 +7,6 @@ using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
 using Torvoza.Kingshop.Dal.Safe;
-using sp = Torvoza.Kingshop.NewDal.Safe;
 
 namespace Torvoza.Kingshop.NewDal.Safe
 {
