@@ -65,8 +65,6 @@ namespace Torvoza.Kingshop.NewDal.Safe
         {
             Database db = DatabaseService.NewDatabase();
 
-            DbCommand cmd;
-
             StringBuilder SQL = new StringBuilder();
             try
             {
@@ -77,7 +75,7 @@ namespace Torvoza.Kingshop.NewDal.Safe
                     SQL.Length = 0;
                     SQL.AppendLine("SELECT [Data] FROM Options");
                     SQL.AppendLine("WHERE Name=@Name");
-                    using (cmd = db.GetSqlStringCommand(SQL.ToString()))
+                    using (DbCommand cmd = db.GetSqlStringCommand(SQL.ToString()))
                     {
                         db.AddInParameter(cmd, "Name", DbType.AnsiString, Name);
                         cmd.Connection = conn;
@@ -454,7 +452,7 @@ namespace Torvoza.Kingshop.NewDal.Safe
         /// 保存订单隐私信息
         /// </summary>
         /// <returns></returns>
-        public void SaveOrderSecretInfo(System.Data.DataTable dtInfo)
+        public void SaveOrderSecretInfo(DataTable dtInfo)
         {
             DbTransaction tran = null;
             StringBuilder sbSql = new StringBuilder(200);
