@@ -585,14 +585,14 @@ namespace Torvoza.Kingshop.NewDal.Safe
         /// </summary>
         /// <param name="platformID">1:淘宝3:拍拍</param>
         /// <param name="dtOrderID">需要查询的订单号</param>
-        /// <param name="fileName">要查询的字段</param>
-        public DataTable GetRatailOrderInfo(int platformID, DataTable dtOrderID, string fileName)
+        /// <param name="fieldNames">要查询的字段</param>
+        public DataTable GetRatailOrderInfo(int platformID, DataTable dtOrderID, string fieldNames)
         {
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
-                return GetRatailOrderInfo(platformID, dtOrderID, fileName, db, conn, null);
+                return GetRatailOrderInfo(platformID, dtOrderID, fieldNames, db, conn, null);
             }
         }
 
@@ -603,8 +603,8 @@ namespace Torvoza.Kingshop.NewDal.Safe
         /// <param name="tran"></param>
         /// <param name="platformID">1:淘宝3:拍拍</param>
         /// <param name="dtOrderID">需要查询的订单号</param>
-        /// <param name="fileName">要查询的字段</param>
-        public DataTable GetRatailOrderInfo(int platformID, DataTable dtOrderID, string fileName, Database db, DbConnection conn, DbTransaction tran)
+        /// <param name="fieldNames">要查询的字段</param>
+        public DataTable GetRatailOrderInfo(int platformID, DataTable dtOrderID, string fieldNames, Database db, DbConnection conn, DbTransaction tran)
         {
             try
             {
@@ -618,7 +618,7 @@ namespace Torvoza.Kingshop.NewDal.Safe
 
                 sbSql.Clear();
                 //这里NOLOCK用于解决PairService中SaveTradeInfo检索订单引发的死锁。
-                sbSql.AppendLine(" SELECT " + fileName);
+                sbSql.AppendLine(" SELECT " + fieldNames);
                 sbSql.AppendLine(" FROM KS2_RetailOrder A WITH (NOLOCK)");
                 sbSql.AppendLine(" INNER JOIN [" + table + "] CA ON CA.RetailOrderID = A.RetailOrderID");
                 // Here the filter is on the order's own PlatformID, while GetOrderEncryptInfo
