@@ -24,10 +24,10 @@ namespace Torvoza.Kingshop.Tests
         public void InsertSafeLogReturnsTheNewLogIDAndKeepsTheValues()
         {
             int logID;
-            Assert.Equal(1, Insert("Job1", out logID));
+            Assert.Equal(1, Insert("Insert", out logID));
 
             DataRow row = Db.Query("SELECT * FROM KS2_SafeLogByPlatformID WHERE LogID=@p0", logID).Rows[0];
-            Assert.Equal("Job1", row["ClassName"]);
+            Assert.Equal("Insert", row["ClassName"]);
             Assert.Equal((short)2, row["PlatformID"]);
             Assert.Equal("O1,O2", row["Order_IDs"]);
             Assert.Equal("SELECT 1", row["OperationSql"]);
@@ -37,24 +37,24 @@ namespace Torvoza.Kingshop.Tests
         [Fact]
         public void InsertSafeLogInTheBackgroundWritesTheRowAndSaveSafeLogReportsFailure()
         {
-            Assert.Equal(1, safeLog.InsertSafeLog("Job2", 3, "S1", "u1", "ip", "c", When, "O1", "url", "sql", "mac"));
-            Assert.Equal(1, Db.WaitFor("SELECT * FROM KS2_SafeLogByPlatformID WHERE ClassName='Job2'").Rows.Count);
+            Assert.Equal(1, safeLog.InsertSafeLog("Background", 3, "S1", "u1", "ip", "c", When, "O1", "url", "sql", "mac"));
+            Assert.Equal(1, Db.WaitFor("SELECT * FROM KS2_SafeLogByPlatformID WHERE ClassName='Background'").Rows.Count);
 
-            int logID = safeLog.SaveSafeLog("Job2Save", 3, "S1", "u1", "ip", "c", When, "O1", "url", "sql", "mac");
-            Assert.Equal("Job2Save", Db.Query("SELECT ClassName FROM KS2_SafeLogByPlatformID WHERE LogID=@p0", logID).Rows[0][0]);
+            int logID = safeLog.SaveSafeLog("Save", 3, "S1", "u1", "ip", "c", When, "O1", "url", "sql", "mac");
+            Assert.Equal("Save", Db.Query("SELECT ClassName FROM KS2_SafeLogByPlatformID WHERE LogID=@p0", logID).Rows[0][0]);
 
             // A platformID outside Int16 cannot be sent: logged, and -1.
             int logged = Db.LogText().Length;
-            Assert.Equal(-1, safeLog.SaveSafeLog("Job2Fail", 40000, "S1", "u1", "ip", "c", When, "O1", "url", "sql", "mac"));
+            Assert.Equal(-1, safeLog.SaveSafeLog("SaveFail", 40000, "S1", "u1", "ip", "c", When, "O1", "url", "sql", "mac"));
             Assert.Contains("KS2_SafeLog.InsertSafeLog", Db.LogText().Substring(logged));
-            Assert.Empty(Db.Query("SELECT * FROM KS2_SafeLogByPlatformID WHERE ClassName='Job2Fail'").Rows);
+            Assert.Empty(Db.Query("SELECT * FROM KS2_SafeLogByPlatformID WHERE ClassName='SaveFail'").Rows);
         }
 
         [Fact]
         public void UpdateSafeLogMarksTheEntryUploaded()
         {
             int logID;
-            Insert("Job3", out logID);
+            Insert("Upload", out logID);
             DateTime uploaded = new DateTime(2026, 12, 2, 9, 0, 0);
 
             Assert.Equal(1, safeLog.UpdateSafeLog(logID, true, uploaded));
@@ -70,8 +70,8 @@ namespace Torvoza.Kingshop.Tests
         public void UpdateSafeLogSendJsonKeepsTheJsonOnThatEntryOnly()
         {
             int logID, otherID;
-            Insert("Job4", out logID);
-            Insert("Job4", out otherID);
+            Insert("SendJson", out logID);
+            Insert("SendJson", out otherID);
 
             Assert.Equal(1, safeLog.UpdateSafeLogSendJson(logID, "{\"a\":1}"));
             Assert.Equal("{\"a\":1}", Db.Query("SELECT SendJson FROM KS2_SafeLogByPlatformID WHERE LogID=@p0", logID).Rows[0][0]);
@@ -108,32 +108,32 @@ namespace Torvoza.Kingshop.Tests
         [Fact]
         public void GetKsCustomerSessionKeyOfListedShopsKeepsPlatform2Only()
         {
-            AddShops("J5", 50);
-            DataTable rows = safeLog.GetKsCustomerSessionKey(Db.List("KSCustomer_ID", "J5A", "J5P2", "J5P3"));
-            Assert.Equal("J5P2", Db.Values(rows, "KSCustomer_ID"));
+            AddShops("Listed", 50);
+            DataTable rows = safeLog.GetKsCustomerSessionKey(Db.List("KSCustomer_ID", "ListedA", "ListedP2", "ListedP3"));
+            Assert.Equal("ListedP2", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal("keyP2", rows.Rows[0]["SessionKey"]);
         }
 
         [Fact]
         public void GetKsCustomerSessionKeyByKS2CustomerTakesTheListedShopsOrAllOfThePlatform()
         {
-            AddShops("J6", 60);
-            DataTable rows = safeLog.GetKsCustomerSessionKeyByKS2Customer(60, Db.List("KSCustomer_ID", "J6B", "J6C", "J6P2"));
-            Assert.Equal("J6B J6C", Db.Values(rows, "KSCustomer_ID"));
+            AddShops("Ks2Customer", 60);
+            DataTable rows = safeLog.GetKsCustomerSessionKeyByKS2Customer(60, Db.List("KSCustomer_ID", "Ks2CustomerB", "Ks2CustomerC", "Ks2CustomerP2"));
+            Assert.Equal("Ks2CustomerB Ks2CustomerC", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal("keyB", rows.Rows[0]["SessionKey"]);
-            Assert.Equal("sellerJ6B", rows.Rows[0]["SellerNo"]);
+            Assert.Equal("sellerKs2CustomerB", rows.Rows[0]["SellerNo"]);
 
-            Assert.Equal("J6A J6B J6C J6D", Db.Values(safeLog.GetKsCustomerSessionKeyByKS2Customer(60, null), "KSCustomer_ID"));
+            Assert.Equal("Ks2CustomerA Ks2CustomerB Ks2CustomerC Ks2CustomerD", Db.Values(safeLog.GetKsCustomerSessionKeyByKS2Customer(60, null), "KSCustomer_ID"));
         }
 
         [Fact]
         public void GetKsCustomerSessionKeyPrefersThirdPlatformValuesAndSkipsUnusableKeys()
         {
-            AddShops("J7", 70);
-            DataTable rows = safeLog.GetKsCustomerSessionKey(70, Db.List("KSCustomer_ID", "J7A", "J7B", "J7C", "J7D"));
+            AddShops("Effective", 70);
+            DataTable rows = safeLog.GetKsCustomerSessionKey(70, Db.List("KSCustomer_ID", "EffectiveA", "EffectiveB", "EffectiveC", "EffectiveD"));
 
             // C's key '1' is left out; latest expiry first, no expiry last.
-            Assert.Equal("J7B J7A J7D", Db.Values(rows, "KSCustomer_ID"));
+            Assert.Equal("EffectiveB EffectiveA EffectiveD", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal("thirdB", rows.Rows[0]["SessionKey"]);
             Assert.Equal("appKey", rows.Rows[0]["AppKey"]);
             Assert.Equal("thirdSecret", rows.Rows[0]["AppSecret"]);
@@ -146,10 +146,10 @@ namespace Torvoza.Kingshop.Tests
         [Fact]
         public void GetKsCustomerSessionKeyByThirdTakesThirdPlatformValuesOnly()
         {
-            AddShops("J8", 80);
-            DataTable rows = safeLog.GetKsCustomerSessionKeyByThird(80, Db.List("KSCustomer_ID", "J8A", "J8B", "J8C", "J8D"));
+            AddShops("Third", 80);
+            DataTable rows = safeLog.GetKsCustomerSessionKeyByThird(80, Db.List("KSCustomer_ID", "ThirdA", "ThirdB", "ThirdC", "ThirdD"));
 
-            Assert.Equal("J8B", Db.Values(rows, "KSCustomer_ID"));
+            Assert.Equal("ThirdB", Db.Values(rows, "KSCustomer_ID"));
             Assert.Equal(DBNull.Value, rows.Rows[0]["AppKey"]);
             Assert.Equal("thirdB", rows.Rows[0]["SessionKey"]);
             Assert.Equal(new DateTime(2028, 1, 1), rows.Rows[0]["SessionKeyExpireTime"]);

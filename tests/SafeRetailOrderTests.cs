@@ -42,15 +42,15 @@ namespace Torvoza.Kingshop.Tests
         [Fact]
         public void SaveSendOrderIndexUpdatesTheOrdersIndexesAndLogsAMissingKey()
         {
-            Db.Query("INSERT INTO KS2_PLuginTempCustomer(RetailOrderID) VALUES('J9')");
+            Db.Query("INSERT INTO KS2_PLuginTempCustomer(RetailOrderID) VALUES('Index')");
             Dictionary<string, string> index = new Dictionary<string, string>
             {
-                { "RetailOrderID", "J9" }, { "ReceiverName", "n9" }, { "ReceiverPhone", "p9" },
-                { "ReceiverMobile", "m9" }, { "ReceiverAddressStringIndex", "a9" }
+                { "RetailOrderID", "Index" }, { "ReceiverName", "name" }, { "ReceiverPhone", "phone" },
+                { "ReceiverMobile", "mobile" }, { "ReceiverAddressStringIndex", "address" }
             };
             retailOrder.SaveSendOrderIndex(index);
-            DataRow row = Db.Query("SELECT * FROM KS2_PLuginTempCustomer WHERE RetailOrderID='J9'").Rows[0];
-            Assert.Equal("n9 p9 m9 a9", string.Join(" ", row["ReceiverNameStringIndex"], row["ReceiverPhoneStringIndex"], row["ReceiverMobileStringIndex"], row["ReceiverAddressStringIndex"]));
+            DataRow row = Db.Query("SELECT * FROM KS2_PLuginTempCustomer WHERE RetailOrderID='Index'").Rows[0];
+            Assert.Equal("name phone mobile address", string.Join(" ", row["ReceiverNameStringIndex"], row["ReceiverPhoneStringIndex"], row["ReceiverMobileStringIndex"], row["ReceiverAddressStringIndex"]));
 
             int logged = Db.LogText().Length;
             index.Remove("ReceiverMobile");
@@ -61,73 +61,73 @@ namespace Torvoza.Kingshop.Tests
         [Fact]
         public void GetOptionsDataReadsTheSettingOrEmpty()
         {
-            Db.Query("INSERT INTO Options(Name,[Data]) VALUES('J10','on')");
-            Assert.Equal("on", retailOrder.GetOptionsData("J10"));
-            Assert.Equal("", retailOrder.GetOptionsData("J10Absent"));
+            Db.Query("INSERT INTO Options(Name,[Data]) VALUES('Option','on')");
+            Assert.Equal("on", retailOrder.GetOptionsData("Option"));
+            Assert.Equal("", retailOrder.GetOptionsData("OptionAbsent"));
         }
 
         [Fact]
         public void GetSendWmsOrderReturnsOrdersWithShopAndGoods()
         {
-            AddOrders("J11");
-            DataSet all = retailOrder.GetSendWmsOrder(Db.List("RetailOrderID", "J111", "J112"));
-            Assert.Equal("J111 J112", Db.Values(all.Tables["KS2_RetailOrder"], "RetailOrderID"));
+            AddOrders("Wms");
+            DataSet all = retailOrder.GetSendWmsOrder(Db.List("RetailOrderID", "Wms1", "Wms2"));
+            Assert.Equal("Wms1 Wms2", Db.Values(all.Tables["KS2_RetailOrder"], "RetailOrderID"));
             Assert.Equal("sellerS", all.Tables["KS2_RetailOrder"].Rows[0]["SellerNo"]);
             Assert.Equal("keyT", all.Tables["KS2_RetailOrder"].Rows[1]["SessionKey"]);
-            Assert.Equal("BJ112", all.Tables["KS2_RetailOrderGoods"].Rows[1]["BarCode"]);
+            Assert.Equal("BWms2", all.Tables["KS2_RetailOrderGoods"].Rows[1]["BarCode"]);
 
             // The platform filters orders, not goods.
-            DataSet platform1 = retailOrder.GetSendWmsOrder(Db.List("RetailOrderID", "J111", "J112"), "1");
-            Assert.Equal("J111", Db.Values(platform1.Tables["KS2_RetailOrder"], "RetailOrderID"));
-            Assert.Equal("J111 J112", Db.Values(platform1.Tables["KS2_RetailOrderGoods"], "RetailOrderID"));
+            DataSet platform1 = retailOrder.GetSendWmsOrder(Db.List("RetailOrderID", "Wms1", "Wms2"), "1");
+            Assert.Equal("Wms1", Db.Values(platform1.Tables["KS2_RetailOrder"], "RetailOrderID"));
+            Assert.Equal("Wms1 Wms2", Db.Values(platform1.Tables["KS2_RetailOrderGoods"], "RetailOrderID"));
         }
 
         [Fact]
         public void GetSendWmsOrderAndGetOrderInfoRunInsideTheCallersTransaction()
         {
-            AddOrders("J11T");
+            AddOrders("WmsTrans");
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
                 DbTransaction trans = conn.BeginTransaction();
-                using (DbCommand insert = db.GetSqlStringCommand("INSERT INTO KS2_RetailOrder(RetailOrderID,PlatformID) VALUES('J11T3',1)"))
+                using (DbCommand insert = db.GetSqlStringCommand("INSERT INTO KS2_RetailOrder(RetailOrderID,PlatformID) VALUES('WmsTrans3',1)"))
                 {
                     insert.Connection = conn;
                     insert.Transaction = trans;
                     insert.ExecuteNonQuery();
                 }
-                DataTable listed = Db.List("RetailOrderID", "J11T1", "J11T2", "J11T3");
+                DataTable listed = Db.List("RetailOrderID", "WmsTrans1", "WmsTrans2", "WmsTrans3");
 
-                Assert.Equal("J11T1 J11T2 J11T3", Db.Values(retailOrder.GetSendWmsOrder(listed, db, conn, trans).Tables["KS2_RetailOrder"], "RetailOrderID"));
-                Assert.Equal("J11T1 J11T3", Db.Values(retailOrder.GetSendWmsOrder(listed, db, conn, trans, "1").Tables["KS2_RetailOrder"], "RetailOrderID"));
-                Assert.Equal("J11T1 J11T2", Db.Values(retailOrder.GetOrderInfo(listed, db, conn, trans).Tables[0], "RetailOrderID"));
+                Assert.Equal("WmsTrans1 WmsTrans2 WmsTrans3", Db.Values(retailOrder.GetSendWmsOrder(listed, db, conn, trans).Tables["KS2_RetailOrder"], "RetailOrderID"));
+                Assert.Equal("WmsTrans1 WmsTrans3", Db.Values(retailOrder.GetSendWmsOrder(listed, db, conn, trans, "1").Tables["KS2_RetailOrder"], "RetailOrderID"));
+                Assert.Equal("WmsTrans1 WmsTrans2", Db.Values(retailOrder.GetOrderInfo(listed, db, conn, trans).Tables[0], "RetailOrderID"));
                 trans.Rollback();
             }
             // The transaction stayed open: the rollback took the uncommitted order away.
-            Assert.Empty(Db.Query("SELECT * FROM KS2_RetailOrder WHERE RetailOrderID='J11T3'").Rows);
+            Assert.Empty(Db.Query("SELECT * FROM KS2_RetailOrder WHERE RetailOrderID='WmsTrans3'").Rows);
         }
 
         [Fact]
         public void GetOrderInfoReturnsEachCustomerRowOnce()
         {
-            AddOrders("J12");
-            DataTable rows = retailOrder.GetOrderInfo(Db.List("RetailOrderID", "J121", "J122")).Tables[0];
-            Assert.Equal("J121 J122", Db.Values(rows, "RetailOrderID"));
+            AddOrders("Info");
+            DataTable rows = retailOrder.GetOrderInfo(Db.List("RetailOrderID", "Info1", "Info2")).Tables[0];
+            Assert.Equal("Info1 Info2", Db.Values(rows, "RetailOrderID"));
             Assert.Equal("n", rows.Rows[0]["ReceiverNameStringIndex"]);
         }
 
         [Fact]
         public void GetOrderEncryptInfoReturnsOneRowPerOrderOfThePlatform()
         {
-            AddOrders("J13");
-            Db.Query("INSERT INTO KS2_RetailOrderLog(RetailOrderID,SplitRetailOrderID,Operator,ItemName) VALUES('J131','J131-1','clerk','ReceiverName')");
-            DataTable listed = Db.List("RetailOrderID", "J131", "J131", "J132");
+            AddOrders("Encrypt");
+            Db.Query("INSERT INTO KS2_RetailOrderLog(RetailOrderID,SplitRetailOrderID,Operator,ItemName) VALUES('Encrypt1','Encrypt1-1','clerk','ReceiverName')");
+            DataTable listed = Db.List("RetailOrderID", "Encrypt1", "Encrypt1", "Encrypt2");
 
             DataTable rows = retailOrder.GetOrderEncryptInfo(1, listed);
             Assert.Single(rows.Rows);
             DataRow row = rows.Rows[0];
-            Assert.Equal("EJ131", row["EOrderID"]);
+            Assert.Equal("EEncrypt1", row["EOrderID"]);
             Assert.Equal("keyS", row["SessionKey"]);
             Assert.Equal("1", row["KS2_JDAlwaysDecryptMobile"]);
             Assert.Equal("", row["OAID"]);
@@ -139,7 +139,7 @@ namespace Torvoza.Kingshop.Tests
             {
                 conn.Open();
                 DataTable platform2 = retailOrder.GetOrderEncryptInfo(2, listed, db, conn, null);
-                Assert.Equal("J132", Db.Values(platform2, "RetailOrderID"));
+                Assert.Equal("Encrypt2", Db.Values(platform2, "RetailOrderID"));
                 Assert.Equal("0", platform2.Rows[0]["IsManualUpdateReceiverInfo"].ToString());
                 Assert.Equal(DBNull.Value, platform2.Rows[0]["KS2_JDAlwaysDecryptMobile"]);
             }
@@ -148,18 +148,18 @@ namespace Torvoza.Kingshop.Tests
         [Fact]
         public void GetRatailOrderInfoReturnsTheNamedFieldsOfThePlatformsOrders()
         {
-            AddOrders("J14");
-            DataTable rows = retailOrder.GetRatailOrderInfo(2, Db.List("RetailOrderID", "J141", "J142"), "A.RetailOrderID,A.EOrderID");
+            AddOrders("Fields");
+            DataTable rows = retailOrder.GetRatailOrderInfo(2, Db.List("RetailOrderID", "Fields1", "Fields2"), "A.RetailOrderID,A.EOrderID");
             Assert.Equal(2, rows.Columns.Count);
-            Assert.Equal("J142", Db.Values(rows, "RetailOrderID"));
-            Assert.Equal("EJ142", rows.Rows[0]["EOrderID"]);
+            Assert.Equal("Fields2", Db.Values(rows, "RetailOrderID"));
+            Assert.Equal("EFields2", rows.Rows[0]["EOrderID"]);
 
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
                 DbTransaction trans = conn.BeginTransaction();
-                Assert.Equal("J141", Db.Values(retailOrder.GetRatailOrderInfo(1, Db.List("RetailOrderID", "J141", "J142"), "A.RetailOrderID", db, conn, trans), "RetailOrderID"));
+                Assert.Equal("Fields1", Db.Values(retailOrder.GetRatailOrderInfo(1, Db.List("RetailOrderID", "Fields1", "Fields2"), "A.RetailOrderID", db, conn, trans), "RetailOrderID"));
                 trans.Commit();
             }
         }
@@ -167,8 +167,8 @@ namespace Torvoza.Kingshop.Tests
         [Fact]
         public void GetTableBySqlRunsTheGivenSql()
         {
-            Db.Query("INSERT INTO Options(Name,[Data]) VALUES('J15','x')");
-            DataSet result = retailOrder.GetTableBySql("SELECT TOP 1 [Data] FROM Options WHERE Name='J15'");
+            Db.Query("INSERT INTO Options(Name,[Data]) VALUES('Sql','x')");
+            DataSet result = retailOrder.GetTableBySql("SELECT TOP 1 [Data] FROM Options WHERE Name='Sql'");
             Assert.Equal("x", result.Tables[0].Rows[0][0]);
         }
 
@@ -188,27 +188,27 @@ namespace Torvoza.Kingshop.Tests
         public void SaveOrderSecretInfoInsertsNewKeysAndUpdatesKnownOnes()
         {
             DateTime first = new DateTime(2027, 1, 1), second = new DateTime(2027, 2, 2);
-            retailOrder.SaveOrderSecretInfo(SecretInfo("J16", "100", first, false, "first"));
-            Assert.Equal(first, Secret("J16", "100")["Secret_no_expire_time"]);
+            retailOrder.SaveOrderSecretInfo(SecretInfo("Secret", "100", first, false, "first"));
+            Assert.Equal(first, Secret("Secret", "100")["Secret_no_expire_time"]);
 
             // One known key: expiry and protection change, the scene does not.
-            retailOrder.SaveOrderSecretInfo(SecretInfo("J16", "100", second, true, "second"));
-            DataRow row = Secret("J16", "100");
+            retailOrder.SaveOrderSecretInfo(SecretInfo("Secret", "100", second, true, "second"));
+            DataRow row = Secret("Secret", "100");
             Assert.Equal(second, row["Secret_no_expire_time"]);
             Assert.Equal(true, row["Privacy_protection"]);
             Assert.Equal("first", row["Scene"]);
 
             // Several rows: the known key is updated, the new one inserted.
-            DataTable rows = SecretInfo("J16", "100", first, false, "third");
-            rows.Merge(SecretInfo("J16", "200", second, true, "third"));
+            DataTable rows = SecretInfo("Secret", "100", first, false, "third");
+            rows.Merge(SecretInfo("Secret", "200", second, true, "third"));
             retailOrder.SaveOrderSecretInfo(rows);
-            Assert.Equal(first, Secret("J16", "100")["Secret_no_expire_time"]);
-            Assert.Equal(false, Secret("J16", "100")["Privacy_protection"]);
-            Assert.Equal("third", Secret("J16", "200")["Scene"]);
-            Assert.Equal(2, Db.Query("SELECT * FROM KS2_OrderSecretInfo WHERE RetailOrderID='J16'").Rows.Count);
+            Assert.Equal(first, Secret("Secret", "100")["Secret_no_expire_time"]);
+            Assert.Equal(false, Secret("Secret", "100")["Privacy_protection"]);
+            Assert.Equal("third", Secret("Secret", "200")["Scene"]);
+            Assert.Equal(2, Db.Query("SELECT * FROM KS2_OrderSecretInfo WHERE RetailOrderID='Secret'").Rows.Count);
 
-            retailOrder.SaveOrderSecretInfoAysn(SecretInfo("J16A", "300", first, true, "background"));
-            Assert.Equal("background", Db.WaitFor("SELECT Scene FROM KS2_OrderSecretInfo WHERE RetailOrderID='J16A'").Rows[0][0]);
+            retailOrder.SaveOrderSecretInfoAysn(SecretInfo("SecretA", "300", first, true, "background"));
+            Assert.Equal("background", Db.WaitFor("SELECT Scene FROM KS2_OrderSecretInfo WHERE RetailOrderID='SecretA'").Rows[0][0]);
         }
     }
 }
